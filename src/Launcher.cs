@@ -78,7 +78,7 @@ namespace SollaVan {
    var work=Screen.FromControl(this).WorkingArea;
    // The window aims for 960x740 at 96 DPI, scaled by the monitor DPI and capped to the work area
    // minus 32 px; at 144 DPI that is 1440x1110 before the cap.
-   float scale=DeviceDpi/96f;int w=Math.Min((int)(960f*scale),work.Width-32),h=Math.Min((int)(740f*scale),work.Height-32);
+   float scale;using(Graphics g=CreateGraphics())scale=g.DpiY/96f;int w=Math.Min((int)(960f*scale),work.Width-32),h=Math.Min((int)(740f*scale),work.Height-32);
    // The minimum size is capped by the chosen size, so on a small screen the minimum never exceeds
    // the window itself.
    MinimumSize=new Size(Math.Min((int)(740f*scale),w),Math.Min((int)(570f*scale),h));
@@ -91,7 +91,7 @@ namespace SollaVan {
    public override Size GetPreferredSize(Size proposed){
     // The font size is turned from points into pixels at the control's DPI, so the measured path
     // size matches what OnPaint draws.
-    using(GraphicsPath path=new GraphicsPath()){path.AddString(Text,Font.FontFamily,(int)Font.Style,Font.SizeInPoints*DeviceDpi/72f,PointF.Empty,StringFormat.GenericTypographic);
+    using(Graphics g=CreateGraphics())using(GraphicsPath path=new GraphicsPath()){path.AddString(Text,Font.FontFamily,(int)Font.Style,Font.SizeInPoints*g.DpiY/72f,PointF.Empty,StringFormat.GenericTypographic);
     RectangleF b=path.GetBounds();return new Size((int)Math.Ceiling(b.Width)+2,(int)Math.Ceiling(b.Height)+8);}}
    protected override void OnPaint(PaintEventArgs e){Glyph(e.Graphics,Text,Font,new RectangleF(0,2,Width,Math.Max(1,Height-4)),ForeColor,false);}
   }
