@@ -218,7 +218,9 @@ namespace SollaVan {
   /// "fast".
   /// </summary>
   string QualityId(){return quality.SelectedIndex==1?"pretty":quality.SelectedIndex==2?"effects":"fast";}
-  static void OpenUrl(string url){Process.Start(new ProcessStartInfo(url){UseShellExecute=true});}
+  // Mono 6.8's shell execute finds xdg-open but never starts it, so on Linux the URL goes to
+  // xdg-open directly.
+  static void OpenUrl(string url){Process.Start(Environment.OSVersion.Platform==PlatformID.Unix?new ProcessStartInfo("xdg-open",url):new ProcessStartInfo(url){UseShellExecute=true});}
   static string Hash(string file){using(var s=File.OpenRead(file))using(var h=SHA256.Create())return BitConverter.ToString(h.ComputeHash(s)).Replace("-","").ToLowerInvariant();}
   async Task Download(string url,string file,string expected,string label){
    // Skips the download only when the existing file already hashes to the expected value; a file
