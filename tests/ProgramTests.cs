@@ -9,8 +9,8 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// The programs as their users start them: mono SollaVan.exe / HIVE-Updater.exe under Xvfb, each
-// with its own temp XDG_DATA_HOME (Mono's LocalApplicationData).
+// The programs as their users start them under Xvfb: mono SollaVan.exe / HIVE-Updater.exe with a
+// temp XDG_DATA_HOME (Mono's LocalApplicationData) each, and the launcher window in this process.
 public class ProgramTests {
  internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
  internal static string Temp(string name) { string d = Path.Combine(Path.GetTempPath(), name + " " + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
@@ -19,7 +19,7 @@ public class ProgramTests {
  internal static string Run(string exe, string args, string data, string file) {
   if (File.Exists(file)) File.Delete(file);
   var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, exe) + "\" " + args) { UseShellExecute = false };
-  if (data != null) psi.EnvironmentVariables["XDG_DATA_HOME"] = data;
+  psi.EnvironmentVariables["XDG_DATA_HOME"] = data;
   using (Process p = Process.Start(psi)) {
    for (int i = 0; i < 900 && !(File.Exists(file) && new FileInfo(file).Length > 0); i++) { if (p.HasExited && !File.Exists(file)) break; Thread.Sleep(100); }
    Thread.Sleep(300);
@@ -107,6 +107,7 @@ public class ProgramTests {
 
  [Fact]
  public void UpdaterRefusesMisplacedJobsAndUnsignedReleases() {
+  using (Process none = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "HIVE-Updater.exe") + "\"") { UseShellExecute = false })) Assert.True(none.WaitForExit(10000));
   string data = Temp("data"), updates = Path.Combine(data, "SollaVan", "Updates"); Directory.CreateDirectory(updates);
   string envelope = Path.Combine(updates, "channel-stable.json");
   File.WriteAllText(envelope, Updates.Json.Serialize(new SignedRelease { payload = Convert.ToBase64String(new byte[] { 123, 125 }), signature = Convert.ToBase64String(new byte[384]) }));
