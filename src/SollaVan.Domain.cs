@@ -152,8 +152,9 @@ public static class Updates {
                     if (f.mode=="managed" || f.mode=="preset") targeted.Add(package);
                     // Default files, and preset files under an unchanged profile, are left as the
                     // player edited them once they exist. Nothing is staged for them, so they are
-                    // not overwritten.
-                    if ((f.mode=="default" || (f.mode=="preset" && oldProfile==p.profile)) && File.Exists(target)) continue;
+                    // not overwritten. A default file that a previous install owned is staged, as
+                    // it is deleted below.
+                    if (((f.mode=="default" && !owned.Contains(package)) || (f.mode=="preset" && oldProfile==p.profile)) && File.Exists(target)) continue;
                     if (File.Exists(target) && Updates.Sha(target) == f.sha256) { Updates.Copy(target, temporary); }
                     else {
                         // If a mod or shader path already holds a file with a different hash that

@@ -37,17 +37,18 @@ public class UpdatesTests {
 
  [Fact]
  public async Task InstallThenUpdateKeepsThePlayersFiles() {
-  await Install(Pack("1.1.0", "mods/a.jar=a1", "mods/old.jar=old", "config/x.txt=x1=default"));
+  await Install(Pack("1.1.0", "mods/a.jar=a1", "mods/old.jar=old", "config/x.txt=x1=default", "config/y.txt=y1"));
   Assert.Equal("a1", File.ReadAllText(Game("mods/a.jar")));
   string pack = File.ReadAllText(Path.Combine(instance, "mmc-pack.json"));
   Assert.Contains("\"uid\":\"net.minecraft\",\"version\":\"26.3\"", pack); Assert.Contains("\"uid\":\"net.fabricmc.fabric-loader\",\"version\":\"0.20.1\"", pack);
   Assert.True(File.Exists(Path.Combine(instance, ".hive-managed.json")));
   File.WriteAllText(Game("mods/own.jar"), "mine"); File.WriteAllText(Game("config/x.txt"), "edited");
-  await Install(Pack("1.2.0", "mods/a.jar=a2", "config/x.txt=x2=default"));
+  await Install(Pack("1.2.0", "mods/a.jar=a2", "config/x.txt=x2=default", "config/y.txt=y2=default"));
   Assert.Equal("a2", File.ReadAllText(Game("mods/a.jar")));
   Assert.False(File.Exists(Game("mods/old.jar")));
   Assert.Equal("mine", File.ReadAllText(Game("mods/own.jar")));
   Assert.Equal("edited", File.ReadAllText(Game("config/x.txt")));
+  Assert.Equal("y2", File.ReadAllText(Game("config/y.txt")));
  }
 
  [Fact]
