@@ -41,7 +41,7 @@ namespace SollaVan {
    // The rollback flag is set only now, so failures before setup starts never copy the backup over
    // an untouched install.
    rollback=true; var setup=Process.Start(new ProcessStartInfo(expectedInstaller,"/S /D="+install){UseShellExecute=false,CreateNoWindow=true});
-   using(setup) { if(!await Task.Run(()=>setup.WaitForExit(180000))) throw new Exception("De installatie duurt langer dan verwacht. Controleer de geopende setup."); if(setup.ExitCode!=0) throw new Exception("De installatie kon niet worden afgerond."); }
+   using(setup) { if(!await Task.Run(()=>setup.WaitForExit(180000))) { setup.Kill(); setup.WaitForExit(); throw new Exception("De installatie duurde langer dan verwacht en is gestopt."); } if(setup.ExitCode!=0) throw new Exception("De installatie kon niet worden afgerond."); }
    // A zero exit code alone is not trusted; the installed exe must match the release hash.
    if(Updates.Sha(expectedExe)!=release.client.executableSha256) throw new Exception("De geïnstalleerde launcher is niet de verwachte versie.");
    Updates.AtomicText(Path.Combine(Updates.Root,"Updates","last-app-update.json"),Updates.Json.Serialize(new {ok=true,target=release.client.version,sequence=release.sequence,appliedAt=DateTime.UtcNow.ToString("o")}));
