@@ -19,7 +19,7 @@ namespace SollaVan {
   /// </summary>
   static void CopyTree(string from,string to){ Directory.CreateDirectory(to); foreach(var f in Directory.GetFiles(from)){ if(File.GetAttributes(f).HasFlag(FileAttributes.ReparsePoint)) throw new Exception("Gekoppeld installatiebestand."); File.Copy(f,Path.Combine(to,Path.GetFileName(f)),true);} foreach(var d in Directory.GetDirectories(from)){ if(File.GetAttributes(d).HasFlag(FileAttributes.ReparsePoint)) throw new Exception("Gekoppelde installatiemap."); CopyTree(d,Path.Combine(to,Path.GetFileName(d)));}}
   async Task Apply(string jobFile) {
-   string install=null, backup=null; bool rollback=false;
+   string install=null, backup=null; bool rollback=false, restored=true;
    try {
    string jobName=Path.GetFileName(jobFile);
    // Only a file named job-<32 hex>.json, located exactly where Updates.Under puts that name in
@@ -48,7 +48,9 @@ namespace SollaVan {
    // The job file is removed only on success, so a failed update leaves it in place.
    File.Delete(jobFile); var psi=new ProcessStartInfo(expectedExe); psi.WorkingDirectory=install; psi.UseShellExecute=true; Process.Start(psi); Close();
    }
-   catch(Exception ex) { if(rollback && backup!=null && Directory.Exists(backup)) { try { CopyTree(backup,install); } catch {} } Updates.AtomicText(Path.Combine(Updates.Root,"Updates","last-app-update.json"), Updates.Json.Serialize(new { ok=false, error=ex.Message, checkedAt=DateTime.UtcNow.ToString("o") })); message.Text="De update is onderbroken. De vorige versie blijft bewaard."; ControlBox=true; MessageBox.Show(ex.Message,"SollaVan Update",MessageBoxButtons.OK,MessageBoxIcon.Warning); Close(); }
+   catch(Exception ex) { if(rollback && backup!=null && Directory.Exists(backup)) { try { CopyTree(backup,install); } catch { restored=false; } } Updates.AtomicText(Path.Combine(Updates.Root,"Updates","last-app-update.json"), Updates.Json.Serialize(new { ok=false, error=ex.Message, checkedAt=DateTime.UtcNow.ToString("o") })); message.Text=restored?"De update is onderbroken. De vorige versie blijft bewaard.":"De update is onderbroken en de vorige versie kon niet worden teruggezet."; ControlBox=true; MessageBox.Show(ex.Message,"SollaVan Update",MessageBoxButtons.OK,MessageBoxIcon.Warning); Close(); }
+   // The backup is kept only when it could not be copied back.
+   if(restored && backup!=null) try { Updates.DeleteOwned(backup,"app-backup-"); } catch {}
   }
   /// <summary>
   /// Any argument count other than one exits without showing a window.
