@@ -39,10 +39,9 @@ public class ProgramTests {
   Run("SollaVan.exe", "--theme-check", Temp("data"), Path.Combine(Bin, "theme-preview.png"));
  }
 
- static ComboBox Quality(Launcher form) {
-  var outer = (TableLayoutPanel)form.Controls[0]; var panel = (TableLayoutPanel)outer.GetControlFromPosition(0, 1);
-  return (ComboBox)((TableLayoutPanel)panel.GetControlFromPosition(0, 2)).GetControlFromPosition(1, 0);
- }
+ /// <summary>The launcher's lower panel: choices, buttons and the status line.</summary>
+ static TableLayoutPanel Panel(Launcher form) { return (TableLayoutPanel)((TableLayoutPanel)form.Controls[0]).GetControlFromPosition(0, 1); }
+ static ComboBox Quality(Launcher form) { return (ComboBox)((TableLayoutPanel)Panel(form).GetControlFromPosition(0, 2)).GetControlFromPosition(1, 0); }
 
  [Fact]
  public void BeeldChoiceIsSavedAndReadBack() {
@@ -61,7 +60,7 @@ public class ProgramTests {
   Updates.Root = Temp("root");
   using (var form = new Launcher(false)) {
    form.Show();
-   var panel = (TableLayoutPanel)((TableLayoutPanel)form.Controls[0]).GetControlFromPosition(0, 1); var status = panel.GetControlFromPosition(0, 4);
+   var panel = Panel(form); var status = panel.GetControlFromPosition(0, 4);
    var play = ((TableLayoutPanel)panel.GetControlFromPosition(0, 3)).GetControlFromPosition(0, 0);
    for (int i = 0; i < 600 && !(play.Enabled && status.Text.StartsWith("Updatecontrole")); i++) { Application.DoEvents(); Thread.Sleep(50); }
    Assert.Equal("Updatecontrole tijdelijk niet bereikbaar. Je bestaande HIVE-installatie blijft beschikbaar.", status.Text);
@@ -78,8 +77,7 @@ public class ProgramTests {
   Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
   using (var form = new Launcher(true)) {
    form.Show();
-   var panel = (TableLayoutPanel)((TableLayoutPanel)form.Controls[0]).GetControlFromPosition(0, 1);
-   ((Button)((TableLayoutPanel)panel.GetControlFromPosition(0, 3)).GetControlFromPosition(2, 0)).PerformClick();
+   ((Button)((TableLayoutPanel)Panel(form).GetControlFromPosition(0, 3)).GetControlFromPosition(2, 0)).PerformClick();
   }
   for (int i = 0; i < 100 && !File.Exists(opened); i++) Thread.Sleep(100);
   Assert.Equal("https://launcher-portal.example/minecraft/community\n", File.ReadAllText(opened));
