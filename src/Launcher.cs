@@ -206,7 +206,7 @@ namespace SollaVan {
    // the launcher.
    if(currentRelease==null){await InstallAdventure(instance);return;}
    await Updates.InstallPack(instance,Updates.SelectProfile(currentRelease,QualityId()),appDir,
-    new Func<string,string,string,string,Task>(Download),new Action<string>(Status),null);
+    Download,Status,null);
   }
   /// <summary>
   /// Any value outside 0 to 2, an unreadable file or a missing file falls back to 0, the fast
