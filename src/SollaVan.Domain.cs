@@ -136,7 +136,7 @@ public static class Updates {
         // stage or rollback id is made. "owned" lists every path a past install put down, read
         // from .hive-managed.json or rebuilt from the 1.0.0 baseline archive and pack-lock.json.
         // Only owned files may be deleted or overwritten later.
-        Updates.EnsureStopped(instance); Updates.Recover(instance); PackRelease p = release.pack; Directory.CreateDirectory(instance); string id=Guid.NewGuid().ToString("N"), stage=Path.Combine(instance,".hive-stage-"+id), rollback=".hive-rollback-"+id, backup=Path.Combine(instance,rollback), journalPath=Path.Combine(instance, ".hive-update-journal.json"), statePath=Path.Combine(instance, ".hive-managed.json"); string oldProfile = null; HashSet<string>owned=new HashSet<string>(StringComparer.OrdinalIgnoreCase); if (File.Exists(statePath)) { ManagedState old = Json.Deserialize<ManagedState>(File.ReadAllText(statePath)); oldProfile = old.profile; if (old.schema!=1 || old.files==null || old.files.Length>400) throw new Exception("Onbekende vorige modinstallatie."); foreach(string x in old.files){ MetadataPath(x); owned.Add(x);} } else if (File.Exists(Path.Combine(instance,"minecraft",".hive-pack-1.0.0"))) { string originalOverrides=Path.Combine(baselineDir,"HIVE-Adventure-Overrides-1.0.0.zip"); if (Updates.Sha(originalOverrides)!="b6826a0577d56982023d90475ceb33dcc0abb9eb4288128ea9ce51bc5ca65352") throw new Exception("De basis voor je bestaande modinstallatie klopt niet."); using(ZipArchive oldArchive=ZipFile.OpenRead(originalOverrides)) foreach(ZipArchiveEntry e in oldArchive.Entries)if(e.FullName.StartsWith("mods/") && e.FullName.EndsWith(".jar")) owned.Add("minecraft/"+SafePath(e.FullName)); var package=(Dictionary<string,object>)Json.DeserializeObject(File.ReadAllText(Path.Combine(baselineDir,"pack-lock.json"))); foreach (object o in (object[])package["mods"]) { string file=(string)((Dictionary<string,object>)o)["file"]; SafePath(file); if(file.Contains("/")||!file.EndsWith(".jar")) throw new Exception("Onbekende oude mod."); owned.Add("minecraft/mods/"+file); } }
+        EnsureStopped(instance); Recover(instance); PackRelease p = release.pack; Directory.CreateDirectory(instance); string id=Guid.NewGuid().ToString("N"), stage=Path.Combine(instance,".hive-stage-"+id), rollback=".hive-rollback-"+id, backup=Path.Combine(instance,rollback), journalPath=Path.Combine(instance, ".hive-update-journal.json"), statePath=Path.Combine(instance, ".hive-managed.json"); string oldProfile = null; HashSet<string>owned=new HashSet<string>(StringComparer.OrdinalIgnoreCase); if (File.Exists(statePath)) { ManagedState old = Json.Deserialize<ManagedState>(File.ReadAllText(statePath)); oldProfile = old.profile; if (old.schema!=1 || old.files==null || old.files.Length>400) throw new Exception("Onbekende vorige modinstallatie."); foreach(string x in old.files){ MetadataPath(x); owned.Add(x);} } else if (File.Exists(Path.Combine(instance,"minecraft",".hive-pack-1.0.0"))) { string originalOverrides=Path.Combine(baselineDir,"HIVE-Adventure-Overrides-1.0.0.zip"); if (Sha(originalOverrides)!="b6826a0577d56982023d90475ceb33dcc0abb9eb4288128ea9ce51bc5ca65352") throw new Exception("De basis voor je bestaande modinstallatie klopt niet."); using(ZipArchive oldArchive=ZipFile.OpenRead(originalOverrides)) foreach(ZipArchiveEntry e in oldArchive.Entries)if(e.FullName.StartsWith("mods/") && e.FullName.EndsWith(".jar")) owned.Add("minecraft/"+SafePath(e.FullName)); var package=(Dictionary<string,object>)Json.DeserializeObject(File.ReadAllText(Path.Combine(baselineDir,"pack-lock.json"))); foreach (object o in (object[])package["mods"]) { string file=(string)((Dictionary<string,object>)o)["file"]; SafePath(file); if(file.Contains("/")||!file.EndsWith(".jar")) throw new Exception("Onbekende oude mod."); owned.Add("minecraft/mods/"+file); } }
         string archive = Path.Combine(Root, "Cache", "overrides-" + p.overridesSha256 + ".zip");
         HashSet<string> targeted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         List<string> staged = new List<string>();
@@ -148,14 +148,14 @@ public static class Updates {
                 // Zip-bomb guard: at most 400 entries and 100,000,000 uncompressed bytes in total.
                 if(zip.Entries.Count>400 || zip.Entries.Sum(e=>e.Length)>100000000) throw new Exception("Het modarchief is te groot.");
                 foreach (PackFile f in p.files) {
-                    string package = "minecraft/" + f.path, target = Updates.Under(instance, package), temporary = Updates.Under(stage, package);
+                    string package = "minecraft/" + f.path, target = Under(instance, package), temporary = Under(stage, package);
                     if (f.mode=="managed" || f.mode=="preset") targeted.Add(package);
                     // Default files, and preset files under an unchanged profile, are left as the
                     // player edited them once they exist. Nothing is staged for them, so they are
                     // not overwritten. A default file that a previous install owned is staged, as
                     // it is deleted below.
                     if (((f.mode=="default" && !owned.Contains(package)) || (f.mode=="preset" && oldProfile==p.profile)) && File.Exists(target)) continue;
-                    if (File.Exists(target) && Updates.Sha(target) == f.sha256) { Updates.Copy(target, temporary); }
+                    if (File.Exists(target) && Sha(target) == f.sha256) { Copy(target, temporary); }
                     else {
                         // If a mod or shader path already holds a file with a different hash that
                         // HIVE never installed, it is the player's own file. The install stops
@@ -168,15 +168,15 @@ public static class Updates {
                     }
                     // Every staged file is checked against the signed size and hash, whichever
                     // source it came from.
-                    if (new FileInfo(temporary).Length != f.bytes || Updates.Sha(temporary) != f.sha256) throw new Exception("Een modbestand is beschadigd: " + Path.GetFileName(f.path));
+                    if (new FileInfo(temporary).Length != f.bytes || Sha(temporary) != f.sha256) throw new Exception("Een modbestand is beschadigd: " + Path.GetFileName(f.path));
                     staged.Add(package);
                 }
             }
             if(fault!=null)fault("downloaded");
-            Updates.EnsureStopped(instance); status("Alle mods gecontroleerd. HIVE wordt veilig bijgewerkt…");
+            EnsureStopped(instance); status("Alle mods gecontroleerd. HIVE wordt veilig bijgewerkt…");
             object[] packComponents=new object[]{new{uid="net.minecraft",version=p.minecraft},new{uid="net.fabricmc.fabric-loader",version=p.fabric}};
-            Updates.AtomicText(Path.Combine(stage,"mmc-pack.json"),Updates.Json.Serialize(new{formatVersion=1,components=packComponents}));
-            Updates.AtomicText(Path.Combine(stage,".hive-managed.json"),Updates.Json.Serialize(new ManagedState { sequence=release.sequence, version=p.version, minecraft=p.minecraft, fabric=p.fabric, profile=p.profile, files=targeted.ToArray()}));
+            AtomicText(Path.Combine(stage,"mmc-pack.json"),Json.Serialize(new{formatVersion=1,components=packComponents}));
+            AtomicText(Path.Combine(stage,".hive-managed.json"),Json.Serialize(new ManagedState { sequence=release.sequence, version=p.version, minecraft=p.minecraft, fabric=p.fabric, profile=p.profile, files=targeted.ToArray()}));
             staged.Add("mmc-pack.json"); staged.Add(".hive-managed.json");
             // "affected" covers both files about to be deleted (owned) and files about to be
             // replaced (staged). The journal can undo either kind.
@@ -185,7 +185,7 @@ public static class Updates {
             // The journal is written only after every affected file that exists has been copied
             // into the backup. A crash after this point can therefore always restore the old set.
             // Paths in "affected" but not in "existed" are deleted on recovery.
-            Updates.AtomicText(journalPath, Updates.Json.Serialize(new UpdateJournal { phase="applying", backup=rollback, affected=affected, existed=existed.ToArray()})); applying=true;
+            AtomicText(journalPath, Json.Serialize(new UpdateJournal { phase="applying", backup=rollback, affected=affected, existed=existed.ToArray()})); applying=true;
             if(fault!=null)fault("journal");
             // Files a previous install owned but this release no longer targets are removed. Mode
             // "default" files never enter "targeted", so owned ones get deleted here and then
@@ -195,11 +195,11 @@ public static class Updates {
             // The "committed" write goes through before the delete. A crash in between leaves a
             // journal that Recover still treats as a rollback, because only "applying" triggers
             // the restore. After that, Recover just removes the file.
-            Updates.AtomicText(journalPath, Updates.Json.Serialize(new UpdateJournal { phase="committed", backup=rollback, affected=affected, existed=existed.ToArray()})); File.Delete(journalPath); applying=false;
+            AtomicText(journalPath, Json.Serialize(new UpdateJournal { phase="committed", backup=rollback, affected=affected, existed=existed.ToArray()})); File.Delete(journalPath); applying=false;
             status("HIVE Adventure " + p.version + " staat klaar. Je eigen werelden en extra mods zijn bewaard.");
             // Keep the latest generations only.
-            foreach(string old in Directory.GetDirectories(instance,".hive-rollback-*").OrderByDescending(d=>Directory.GetCreationTimeUtc(d)).Skip(2)) Updates.DeleteOwned(old,".hive-rollback-");
-        } catch { if(applying) Updates.Recover(instance); throw; } finally { Updates.DeleteOwned(stage,".hive-stage-"); }
+            foreach(string old in Directory.GetDirectories(instance,".hive-rollback-*").OrderByDescending(d=>Directory.GetCreationTimeUtc(d)).Skip(2)) DeleteOwned(old,".hive-rollback-");
+        } catch { if(applying) Recover(instance); throw; } finally { DeleteOwned(stage,".hive-stage-"); }
     }
     /// <summary>
     /// Only a folder named prefix plus 32 hex characters is deleted, and never a link. A link
