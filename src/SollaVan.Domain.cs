@@ -148,19 +148,19 @@ public static class Updates {
                 // Zip-bomb guard: at most 400 entries and 100,000,000 uncompressed bytes in total.
                 if(zip.Entries.Count>400 || zip.Entries.Sum(e=>e.Length)>100000000) throw new Exception("Het modarchief is te groot.");
                 foreach (PackFile f in p.files) {
-                    string package = "minecraft/" + f.path, target = Under(instance, package), temporary = Under(stage, package);
-                    if (f.mode=="managed" || f.mode=="preset") targeted.Add(package);
+                    string relative = "minecraft/" + f.path, target = Under(instance, relative), temporary = Under(stage, relative);
+                    if (f.mode=="managed" || f.mode=="preset") targeted.Add(relative);
                     // Default files, and preset files under an unchanged profile, are left as the
                     // player edited them once they exist. Nothing is staged for them, so they are
                     // not overwritten. A default file that a previous install owned is staged, as
                     // it is deleted below.
-                    if (((f.mode=="default" && !owned.Contains(package)) || (f.mode=="preset" && oldProfile==p.profile)) && File.Exists(target)) continue;
+                    if (((f.mode=="default" && !owned.Contains(relative)) || (f.mode=="preset" && oldProfile==p.profile)) && File.Exists(target)) continue;
                     if (File.Exists(target) && Sha(target) == f.sha256) { Copy(target, temporary); }
                     else {
                         // If a mod or shader path already holds a file with a different hash that
                         // HIVE never installed, it is the player's own file. The install stops
                         // rather than replace it.
-                        if((f.path.StartsWith("mods/")||f.path.StartsWith("shaderpacks/")) && File.Exists(target) && !owned.Contains(package)) throw new Exception("Een eigen mod gebruikt dezelfde bestandsnaam: "+Path.GetFileName(f.path)+". Bewaar die onder een andere naam.");
+                        if((f.path.StartsWith("mods/")||f.path.StartsWith("shaderpacks/")) && File.Exists(target) && !owned.Contains(relative)) throw new Exception("Een eigen mod gebruikt dezelfde bestandsnaam: "+Path.GetFileName(f.path)+". Bewaar die onder een andere naam.");
                         if (!string.IsNullOrEmpty(f.url)) await download(f.url, temporary, f.sha256, Path.GetFileName(f.path));
                         else {
                             ZipArchiveEntry entry=zip.GetEntry(f.entry); if(entry==null || entry.Length!=f.bytes)throw new Exception("Er ontbreekt een HIVE-bestand."); Directory.CreateDirectory(Path.GetDirectoryName(temporary)); entry.ExtractToFile(temporary,true);
@@ -169,7 +169,7 @@ public static class Updates {
                     // Every staged file is checked against the signed size and hash, whichever
                     // source it came from.
                     if (new FileInfo(temporary).Length != f.bytes || Sha(temporary) != f.sha256) throw new Exception("Een modbestand is beschadigd: " + Path.GetFileName(f.path));
-                    staged.Add(package);
+                    staged.Add(relative);
                 }
             }
             if(fault!=null)fault("downloaded");
