@@ -168,7 +168,7 @@ namespace SollaVan {
    }
    // Only a release whose client version is above this build's 1.3.0 starts a self-update, for
    // example 1.3.1 or 1.4.0.
-   if(allowAppUpdate&&new Version(currentRelease.client.version)>new Version("1.3.0")){
+   if(allowAppUpdate&&new Version(currentRelease.client.version)>new Version(Updates.Version)){
     status.Text="Nieuwe HIVE-launcher gevonden: "+currentRelease.client.version+". Downloaden…";
     string updates=Path.Combine(Updates.Root,"Updates");string setup=Path.Combine(updates,"setup-"+currentRelease.client.version+".exe");
     await Download(currentRelease.client.url,setup,currentRelease.client.sha256,"HIVE Launcher "+currentRelease.client.version);
@@ -333,7 +333,7 @@ namespace SollaVan {
   [STAThread] static void Main(string[] args){
    // "--version" writes the version details to a temporary file and exits without showing any
    // window.
-   if(args.Length>0 && args[0]=="--version"){File.WriteAllText(Path.Combine(Path.GetTempPath(),"sollavan-launcher-version.txt"),"1.3.0\nMinecraft 26.3\nPrism 11.1.1\nJava 25");return;}
+   if(args.Length>0 && args[0]=="--version"){File.WriteAllText(Path.Combine(Path.GetTempPath(),"sollavan-launcher-version.txt"),Updates.Version+"\nMinecraft 26.3\nPrism 11.1.1\nJava 25");return;}
     Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
     // Any command-line argument turns on test mode, which skips the startup update check.
     var form=new Launcher(args.Length>0);
