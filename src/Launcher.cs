@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Security;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Collections.Generic;
@@ -179,7 +178,7 @@ namespace SollaVan {
     // install folder it has to replace.
     string copy=Path.Combine(updates,"updater-"+Guid.NewGuid().ToString("N")+".exe");File.Copy(Path.Combine(appDir,"HIVE-Updater.exe"),copy);
     string jobPath=Path.Combine(updates,"job-"+Guid.NewGuid().ToString("N")+".json");
-    var job=new UpdateJob{parentPid=Process.GetCurrentProcess().Id,installedDir=appDir,oldHash=Hash(Path.Combine(appDir,"SollaVan.exe")),
+    var job=new UpdateJob{parentPid=Process.GetCurrentProcess().Id,installedDir=appDir,oldHash=Updates.Sha(Path.Combine(appDir,"SollaVan.exe")),
      envelope=Path.Combine(updates,"channel-stable.json"),installer=setup};
     Updates.AtomicText(jobPath,Updates.Json.Serialize(job));
     var psi=new ProcessStartInfo(copy,"\""+jobPath+"\""){UseShellExecute=true,WorkingDirectory=updates};Process.Start(psi);
@@ -221,11 +220,10 @@ namespace SollaVan {
   // Mono 6.8's shell execute finds xdg-open but never starts it, so on Linux the URL goes to
   // xdg-open directly.
   static void OpenUrl(string url){Process.Start(Environment.OSVersion.Platform==PlatformID.Unix?new ProcessStartInfo("xdg-open",url):new ProcessStartInfo(url){UseShellExecute=true});}
-  static string Hash(string file){using(var s=File.OpenRead(file))using(var h=SHA256.Create())return BitConverter.ToString(h.ComputeHash(s)).Replace("-","").ToLowerInvariant();}
   async Task Download(string url,string file,string expected,string label){
    // Skips the download only when the existing file already hashes to the expected value; a file
    // with any other content is downloaded again and replaced.
-   if(File.Exists(file) && await Task.Run(()=>Hash(file))==expected)return;
+   if(File.Exists(file) && await Task.Run(()=>Updates.Sha(file))==expected)return;
    status.Text="Downloaden: "+label+"…";progress.Value=0;Directory.CreateDirectory(Path.GetDirectoryName(file));
    // The download goes to a ".partial" file, so the final path only ever holds a file whose
    // SHA-256 matched; a failed or interrupted transfer never leaves a half file under the real
@@ -237,7 +235,7 @@ namespace SollaVan {
     await client.DownloadFileTaskAsync(new Uri(url),partial);
    }
    status.Text="Controleren: "+label+"…";
-   string actual=await Task.Run(()=>Hash(partial));
+   string actual=await Task.Run(()=>Updates.Sha(partial));
    // A mismatched partial is deleted before throwing, so the next attempt starts from an empty
    // file and the error reaches the caller's message box.
    if(actual!=expected){File.Delete(partial);throw new Exception(label+" verification failed. Please try again.");}
@@ -268,7 +266,7 @@ namespace SollaVan {
    if(!File.Exists(marker)){
     // The overrides archive is checked against a fixed hash before it is unpacked into the game
     // folder.
-    if(Hash(overrides)!="b6826a0577d56982023d90475ceb33dcc0abb9eb4288128ea9ce51bc5ca65352")throw new Exception("HIVE modpack verification failed.");
+    if(Updates.Sha(overrides)!="b6826a0577d56982023d90475ceb33dcc0abb9eb4288128ea9ce51bc5ca65352")throw new Exception("HIVE modpack verification failed.");
     await Task.Run(()=>ExtractSafe(overrides,game));
    }
    int current=0;object[] mods=(object[])manifest["mods"];
