@@ -4,15 +4,12 @@ using System.Windows.Forms;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Security;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
-using System.Runtime.InteropServices;
-using System.Text;
 
 namespace SollaVan {
  public class Launcher : Form {
