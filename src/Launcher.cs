@@ -17,10 +17,10 @@ namespace SollaVan {
   const string PrismHash="05841d0b3bfc0a8212658457cc6035e1c29cd7ffae919464e874e384cbe8d062";
   const string JavaUrl="https://github.com/adoptium/temurin25-binaries/releases/download/jdk-25.0.4.1%2B1/OpenJDK25U-jdk_x64_windows_hotspot_25.0.4.1_1.zip";
   const string JavaHash="00c847d804f4a78e9f04f2683faf14fed898535b177b7fc704486cb0284e9283";
-  static string root=System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"SollaVan");
+  static string root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"SollaVan");
   Label status;ProgressBar progress;Button play;Button settings;bool active=false;PrivateFontCollection fonts=new PrivateFontCollection();
   ComboBox mode;ComboBox quality;
-  string appDir=System.AppDomain.CurrentDomain.BaseDirectory;
+  string appDir=AppDomain.CurrentDomain.BaseDirectory;
   Release currentRelease; string currentEnvelope; bool closingForUpdate; bool qaMode;
   Font GameFont(float size){return fonts.Families.Length>0?new Font(fonts.Families[0],size,FontStyle.Regular):new Font("Segoe UI",size,FontStyle.Bold);}
   Button GameButton(string text,Color color){return new PixelButton{Text=text,BackColor=color,ForeColor=Color.White,Font=GameFont(11),FlatStyle=FlatStyle.Flat,Cursor=Cursors.Hand};}
@@ -29,11 +29,11 @@ namespace SollaVan {
    Text="SollaVan — Adventure Launcher";AutoScaleDimensions=new SizeF(96,96);AutoScaleMode=AutoScaleMode.Dpi;Font=new Font("Segoe UI",10);ClientSize=new Size(940,700);
    MinimumSize=new Size(740,580);BackColor=Color.FromArgb(32,54,30);ForeColor=Color.FromArgb(65,46,26);
    StartPosition=FormStartPosition.CenterScreen;DoubleBuffered=true;
-   string bungee=System.IO.Path.Combine(appDir,"assets","bungee.ttf");if(System.IO.File.Exists(bungee))fonts.AddFontFile(bungee);
+   string bungee=Path.Combine(appDir,"assets","bungee.ttf");if(File.Exists(bungee))fonts.AddFontFile(bungee);
    var outer=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=3,Padding=new Padding(16),BackColor=BackColor};
    outer.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100f));outer.RowStyles.Add(new RowStyle(SizeType.Percent,100f));
    outer.RowStyles.Add(new RowStyle(SizeType.AutoSize));outer.RowStyles.Add(new RowStyle(SizeType.AutoSize));Controls.Add(outer);
-   var hero=new HeroPanel(this,System.IO.Path.Combine(appDir,"assets","hive-hero.png")){Dock=DockStyle.Fill,Margin=new Padding(0,0,0,12),MinimumSize=new Size(0,150)};
+   var hero=new HeroPanel(this,Path.Combine(appDir,"assets","hive-hero.png")){Dock=DockStyle.Fill,Margin=new Padding(0,0,0,12),MinimumSize=new Size(0,150)};
    outer.Controls.Add(hero,0,0);
    var panel=new TableLayoutPanel{Dock=DockStyle.Fill,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,ColumnCount=1,RowCount=6,Padding=new Padding(20,16,20,14),Margin=new Padding(0),BackColor=Color.FromArgb(255,245,219),BorderStyle=BorderStyle.FixedSingle};
    panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100f));for(int i=0;i<6;i++)panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -49,7 +49,7 @@ namespace SollaVan {
    quality.Items.AddRange(new object[]{"Snel — soepel spelen (aanbevolen)","Mooi — zon, schaduw en glanzend water","Extra effecten — Mooi + meer deeltjes"});quality.SelectedIndex=ReadQuality();
    // Every change to the graphics choice is written to disk at once, so ReadQuality picks it up on
    // the next start.
-   quality.SelectedIndexChanged+=(s,e2)=>{System.IO.Directory.CreateDirectory(root);Updates.AtomicText(System.IO.Path.Combine(root,"beeldkeuze.txt"),quality.SelectedIndex.ToString());};
+   quality.SelectedIndexChanged+=(s,e2)=>{Directory.CreateDirectory(root);Updates.AtomicText(Path.Combine(root,"beeldkeuze.txt"),quality.SelectedIndex.ToString());};
    graphicsRow.Controls.Add(quality,1,0);panel.Controls.Add(graphicsRow,0,2);
    var actions=new TableLayoutPanel{Dock=DockStyle.Top,ColumnCount=3,RowCount=1,AutoSize=true,Margin=new Padding(0,0,0,12)};
    actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,44));actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,30));actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,26));
@@ -110,7 +110,7 @@ namespace SollaVan {
   sealed class HeroPanel : Panel {
    readonly Launcher owner;Image scene;
    public HeroPanel(Launcher owner,string path){this.owner=owner;DoubleBuffered=true;BackColor=Color.FromArgb(59,92,49);
-    if(System.IO.File.Exists(path))scene=Image.FromFile(path);}
+    if(File.Exists(path))scene=Image.FromFile(path);}
    protected override void OnPaint(PaintEventArgs e){
     base.OnPaint(e);var g=e.Graphics;float scale=g.DpiY/96f;
     // Scales the image to cover the whole panel and keeps its aspect ratio; the overflow is split
